@@ -1,0 +1,7 @@
+namespace CysaLix;
+
+public enum AppMode
+{
+    Home,
+    Host,
+}

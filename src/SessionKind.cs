@@ -1,0 +1,8 @@
+namespace CysaLix;
+
+public enum SessionKind
+{
+    HostAdHoc,
+    HostAgent,
+    Viewer,
+}
