@@ -373,7 +373,7 @@ public sealed class SessionEngine
         catch (Exception error) { AppLog.Write("Geräte-ID: " + error.Message); }
     }
 
-    internal void PublishAgent(bool online, string? deviceId, string message, bool live)
+    internal void PublishAgent(bool online, string? deviceId, string message, bool live = false)
     {
         AppThread.Run(() =>
         {

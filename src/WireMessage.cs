@@ -81,7 +81,7 @@ public abstract class WireMessage
         string? button,
         double? deltaX,
         double? deltaY,
-        int clicks) : WireMessage
+        int clicks = 1) : WireMessage
     {
         public string Action { get; } = action;
         public double X { get; } = x;
@@ -102,7 +102,7 @@ public abstract class WireMessage
         public string Key { get; } = key;
         protected override JsonObject ToJson() => Obj("key", ("action", (JsonNode?)Action), ("key", (JsonNode?)Key));
     }
-    public sealed class ClipboardMessage(string text, bool paste) : WireMessage
+    public sealed class ClipboardMessage(string text, bool paste = false) : WireMessage
     {
         public string Text { get; } = text;
         public bool Paste { get; } = paste;
