@@ -66,7 +66,7 @@ internal static class SystemInput
         }
     }
 
-    private static bool Exists()
+    internal static bool Exists()
     {
         try
         {
@@ -77,7 +77,7 @@ internal static class SystemInput
     }
 
     /// <summary>Systemverwaltung, Administratoren und die angemeldete Sitzung schreiben; sonst niemand.</summary>
-    private static NamedPipeServerStream CreateServer()
+    internal static NamedPipeServerStream CreateServer()
     {
         var access = new PipeSecurity();
         var all = PipeAccessRights.ReadData | PipeAccessRights.WriteData |
