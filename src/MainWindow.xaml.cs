@@ -143,7 +143,7 @@ public partial class MainWindow : Window
         // different collection.
         if (!ReferenceEquals(HostTransfers.ItemsSource, _model.Transfers))
         {
-            HostTransfers.DisplayMemberPath = nameof(Transfer.Label);
+            HostTransfers.DisplayMemberPath = nameof(TransferItem.Label);
             HostTransfers.ItemsSource = _model.Transfers;
         }
         AgentBanner.Visibility = _model.AgentLive ? Visibility.Visible : Visibility.Collapsed;
