@@ -38,7 +38,7 @@ internal static class AdminInput
         var message = WireMessage.Parse(line);
         if (message is not (WireMessage.Pointer or WireMessage.KeyMessage)) return;
         Ensure();
-        injector.Apply(message);
+        injector.Inject(message);
     }
 
     /// <summary>The elevated --input process: serves one session process until it disconnects.</summary>

@@ -4,9 +4,9 @@ using System.Text;
 namespace CysaLix;
 
 /// <summary>
-/// Turns the viewer's pointer and key messages into Windows input through SendInput. A process
-/// without admin rights hands them to the SystemInput helper first, which also reaches admin
-/// windows and UAC prompts.
+/// Turns the viewer's pointer and key messages into Windows input through SendInput. Every process
+/// hands them to the SystemInput pipe first when it is reachable; its serving thread follows the
+/// input desktop and also reaches admin windows and UAC prompts. The pipe's servers call Inject.
 /// </summary>
 internal sealed class InputInjector
 {
@@ -46,7 +46,13 @@ internal sealed class InputInjector
     {
         // The helper knows no Screen, so pointers leave here relative to the virtual desktop.
         if (message is WireMessage.Pointer pointer) message = OnDesktop(pointer);
-        if (!Environment.IsPrivilegedProcess && SystemInput.TrySend(message.JsonString())) return;
+        if (SystemInput.TrySend(message.JsonString())) return;
+        Inject(message);
+    }
+
+    /// <summary>SendInput on the calling thread's desktop, without the pipe.</summary>
+    public void Inject(WireMessage message)
+    {
         switch (message)
         {
             case WireMessage.Pointer desktop:

@@ -49,7 +49,8 @@ public sealed class LanPortal
         {
             var profile = new ServiceProfile($"BRASATRO-{_code}", LanLookup.ServiceType, (ushort)port);
             profile.AddProperty("code", _code);
-            var discovery = new ServiceDiscovery();
+            // TXT, SRV and A go into Answers, where LanLookup reads them.
+            var discovery = new ServiceDiscovery { AnswersContainsAdditionalRecords = true };
             discovery.Advertise(profile);
             discovery.Announce(profile);
             _discovery = discovery;

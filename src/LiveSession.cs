@@ -560,8 +560,9 @@ internal sealed class LiveSession
                 try
                 {
                     var inner = WireMessage.Parse(_crypto.OpenJson(encrypted.Nonce, encrypted.Data));
-                    // Messages that fail to open are dropped without a fault.
-                    if (inner != null) Dispatch(inner, filesOnly: false);
+                    // Messages that fail to open are dropped without a fault. The LAN socket
+                    // carries both kinds, so each goes by its own.
+                    if (inner != null) Dispatch(inner, inner.IsFile);
                 }
                 catch (SessionException) { }
                 break;

@@ -139,6 +139,8 @@ public partial class MainWindow : Window
         // changed.
         if (SessionControlBox.IsChecked != _model.SessionControl)
             SessionControlBox.IsChecked = _model.SessionControl;
+        if (FingerprintBox.Text != _model.Fingerprint)
+            FingerprintBox.Text = _model.Fingerprint;
         // Reassigning ItemsSource rebuilds the list, so it happens only when the model hands out a
         // different collection.
         if (!ReferenceEquals(HostTransfers.ItemsSource, _model.Transfers))

@@ -61,13 +61,14 @@ async Task Agent(Peer agent)
     var hello = Json(await agent.Receive());
     if (Field(hello, "type") != "agent_hello" || Field(hello, "token") is not { } token
         || Field(hello, "verifier") is not { } verifier) return;
-    // The same token keeps its device ID; the latest connection with its verifier is the one found.
+    // The same token keeps its device ID; the latest open connection with its verifier is the one found.
     var seat = new Seat(agent, verifier);
     string id;
     lock (gate)
     {
         if (!tokens.TryGetValue(token, out var known)) tokens[token] = known = Fresh(9, tokens.ContainsValue);
         id = known;
+        seat.Previous = devices.GetValueOrDefault(id);
         devices[id] = seat;
     }
     await agent.Send(Message("agent_ready", ("device_id", id)));
@@ -125,7 +126,14 @@ async Task Serve(Seat seat, Dictionary<string, Seat> registry, string key)
     lock (gate)
     {
         seat.Gone = true;
-        if (registry.GetValueOrDefault(key) == seat) registry.Remove(key);
+        if (registry.GetValueOrDefault(key) == seat)
+        {
+            // An older registration of the same device that is still open is found again.
+            var older = seat.Previous;
+            while (older is { Gone: true }) older = older.Previous;
+            if (older != null) registry[key] = older;
+            else registry.Remove(key);
+        }
         (left, seat.Viewer) = (seat.Viewer, null);
     }
     if (left != null) await left.Send(Message("host_left"));
@@ -176,6 +184,7 @@ sealed class Seat(Peer host, string verifier)
     public string Verifier { get; } = verifier;
     public Peer? Viewer { get; set; }
     public bool Gone { get; set; }
+    public Seat? Previous { get; set; }
 }
 
 // One socket; ASP.NET allows one send at a time, and the host is sent to from both sides.
