@@ -91,7 +91,7 @@ public static class AccountClient
     {
         // Only Id, Name and Code are sent. The caller should keep the list the server returns, not
         // the one it passed in.
-        string body = System.Text.Json.JsonSerializer.Serialize(new { favorites = items.Select(item => new { item.Id, item.Name, item.Code }).ToArray() });
+        string body = System.Text.Json.JsonSerializer.Serialize(new { favorites = items.Select(item => new { id = item.Id, name = item.Name, code = item.Code }).ToArray() });
         using var root = await Send("/portal/favoriten", HttpMethod.Put, token, body);
         return DecodeFavorites(root.RootElement);
     }

@@ -45,18 +45,20 @@ public sealed class LanPortal
         server.Start();
         _listener = server;
         var port = ((IPEndPoint)server.LocalEndpoint).Port;
+        ServiceDiscovery? discovery = null;
         try
         {
             var profile = new ServiceProfile($"BRASATRO-{_code}", LanLookup.ServiceType, (ushort)port);
             profile.AddProperty("code", _code);
             // TXT, SRV and A go into Answers, where LanLookup reads them.
-            var discovery = new ServiceDiscovery { AnswersContainsAdditionalRecords = true };
+            discovery = new ServiceDiscovery { AnswersContainsAdditionalRecords = true };
             discovery.Advertise(profile);
             discovery.Announce(profile);
             _discovery = discovery;
         }
         catch (Exception)
         {
+            discovery?.Dispose();
             _discovery = null;
         }
         _ = AcceptLoop(server, _life.Token);
@@ -267,13 +269,14 @@ public sealed class LanSocket
 
     private void Handle(int opcode, byte[] payload, bool final)
     {
-        if (opcode == 0) opcode = _opcode; else _opcode = opcode;
+        // Control frames (ping, pong, close) may arrive between fragments and keep out of them.
+        if (opcode == 0) opcode = _opcode; else if (opcode < 0x8) _opcode = opcode;
         if (!final)
         {
             _fragment.Write(payload);
             return;
         }
-        if (_fragment.Length > 0) { _fragment.Write(payload); payload = _fragment.ToArray(); _fragment.SetLength(0); }
+        if (_fragment.Length > 0 && opcode < 0x8) { _fragment.Write(payload); payload = _fragment.ToArray(); _fragment.SetLength(0); }
         switch (opcode)
         {
             case 0x1:
@@ -325,7 +328,8 @@ public sealed class LanSocket
                 for (var shift = 56; shift >= 0; shift -= 8) frame.Add((byte)((long)payload.Length >>> shift));
             }
             frame.AddRange(payload);
-            _stream.Write(frame.ToArray());
+            // Pongs from the read loop, the challenge task and the app thread all write here.
+            lock (_stream) _stream.Write(frame.ToArray());
             return true;
         }
         catch (Exception) { Close(); return false; }

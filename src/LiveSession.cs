@@ -289,10 +289,12 @@ internal sealed class LiveSession
         {
             var sealed_ = _crypto.SealJson(message.JsonBytes());
             var text = new WireMessage.Encrypted(sealed_.Nonce, sealed_.Data).JsonString();
+            // A viewer in LAN mode sends everything over its direct socket to the host's portal.
             // File messages use the LAN portal when it is ready, ignoring its result; otherwise
             // they use the peer's file channel. Other messages try the portal first and fall back
             // to the peer control channel when Send returns false. Encrypted messages never go
             // through the relay socket.
+            if (_usingLan) { _socket?.Send(text); return; }
             if (message.IsFile)
             {
                 if (_lanReady) _portal.Send(text);

@@ -21,14 +21,15 @@ public sealed class MediaAssembly
 
     public static List<byte[]> Pack(byte[] payload, ushort frame)
     {
-        // Example: 40,000 bytes gives (40000+16383)/16384 = 3 pieces of 16384, 16384 and 7232
-        // bytes. An empty payload still yields one header-only piece.
-        int total = Math.Max(1, (payload.Length + Limit - 1) / Limit);
+        // Each piece with its header stays within Limit. Example: 40,000 bytes gives
+        // (40000+16376)/16377 = 3 pieces of 16377, 16377 and 7246 bytes behind the header. An
+        // empty payload still yields one header-only piece.
+        int total = Math.Max(1, (payload.Length + Limit - Head - 1) / (Limit - Head));
         var result = new List<byte[]>(total);
         int at = 0;
         for (int index = 0; index < total; index++)
         {
-            int end = Math.Min(at + Limit, payload.Length);
+            int end = Math.Min(at + Limit - Head, payload.Length);
             var chunk = new byte[Head + (end - at)];
             chunk[0] = Marker;
             chunk[1] = (byte)(frame >> 8);

@@ -101,8 +101,8 @@ public sealed class PeerLink
     }
 
     // Zustand jedes Kanals, damit ein Fehlschlag sich benennen lässt.
-    public string ChannelState() => Describe("Bild", Live("media"))
-        + ", " + Describe("Steuerung", Live("control"));
+    public string ChannelState() => Describe("Bild", Live("media") ?? _media)
+        + ", " + Describe("Steuerung", Live("control") ?? _control);
 
     public bool SendMedia(byte[] data)
     {
@@ -213,7 +213,12 @@ public sealed class PeerLink
         }
 
         var description = new RTCSessionDescriptionInit { type = RTCSdpType.offer, sdp = offer };
-        _connection.setRemoteDescription(description);
+        // A rejected offer gets no answer.
+        if (_connection.setRemoteDescription(description) != SetDescriptionResultEnum.OK)
+        {
+            return;
+        }
+
         var answer = _connection.createAnswer();
         await _connection.setLocalDescription(answer);
         // Held candidates are pushed before the answer is handed out.

@@ -147,14 +147,16 @@ public sealed class RemoteView : FrameworkElement
             e.Handled = true;
             return;
         }
+        // With Alt held, or for F10, WPF reports Key.System and the real key in SystemKey.
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
         // Modifiers are handled before KeyName, which has no mapping for them.
-        if (ToggleModifier(e.Key, true))
+        if (ToggleModifier(key, true))
         {
             e.Handled = true;
             return;
         }
         // Keys without a mapping stay unhandled and pass on to WPF.
-        if (KeyName(e.Key, true) is not { } name)
+        if (KeyName(key, true) is not { } name)
         {
             return;
         }
@@ -168,12 +170,13 @@ public sealed class RemoteView : FrameworkElement
         {
             return;
         }
-        if (ToggleModifier(e.Key, false))
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        if (ToggleModifier(key, false))
         {
             e.Handled = true;
             return;
         }
-        if (KeyName(e.Key, false) is not { } name)
+        if (KeyName(key, false) is not { } name)
         {
             return;
         }

@@ -72,8 +72,8 @@ public sealed class SessionEngine
     public void StartViewer(string serverUrl, string code, string password, string pin, Guid slot,
                             Action done, Action<Exception> failed)
     {
-        // The slot is reused, so the previous session is closed before its entry is overwritten.
-        if (_viewers.TryGetValue(slot, out var prior)) prior.Close();
+        // The slot is reused, so the previous session is closed and its entry removed.
+        if (_viewers.Remove(slot, out var prior)) prior.Close();
         var digits = IDFormat.Clean(code);
         var secret = OneTimePassword.Normalize(password);
         // A short password is refused before anything is registered, so nothing has to be cleaned

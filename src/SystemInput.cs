@@ -23,7 +23,8 @@ internal static class SystemInput
             }
             catch (IOException)
             {
-                // Der Sitzungsprozess ist beendet; auf die nächste Sitzung warten.
+                // Der Sitzungsprozess ist beendet oder der Name noch belegt; auf die nächste Sitzung warten.
+                Thread.Sleep(1000);
             }
             catch (Exception error)
             {
@@ -59,6 +60,7 @@ internal static class SystemInput
         }
         catch (Exception error)
         {
+            try { _writer?.Dispose(); } catch (Exception) { /* die Leitung ist schon gebrochen */ }
             _writer = null;
             _probeAt = Environment.TickCount64 + 2000;
             if (!_failed) { _failed = true; AppLog.Write($"Systemeingabe: {error.Message}"); }

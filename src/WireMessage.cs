@@ -236,8 +236,7 @@ public abstract class WireMessage
 
     static WireMessage? Parse(JsonObject? raw)
     {
-        var type = raw?["type"]?.GetValue<string>();
-        if (type == null) return null;
+        if (raw == null || ReadText(raw, "type") is not { } type) return null;
 
         switch (type)
         {
@@ -293,7 +292,7 @@ public abstract class WireMessage
                 return new HostLeft();
             case "control":
                 // A missing "enabled" means control is off.
-                return new Control(raw["enabled"]?.GetValue<bool>() ?? false);
+                return new Control(Bool(raw["enabled"]));
             case "error":
                 // An error without a message still parses and gets a fixed default text.
                 return new ProtocolError(ReadText(raw, "message") ?? "Unbekannter Fehler");
@@ -313,7 +312,7 @@ public abstract class WireMessage
                     ? new KeyMessage(keyAction, key) : null;
             case "clipboard":
                 return ReadText(raw, "text") is { } text
-                    ? new ClipboardMessage(text, raw["paste"]?.GetValue<bool>() ?? false) : null;
+                    ? new ClipboardMessage(text, Bool(raw["paste"])) : null;
             case "file_start":
                 return ReadText(raw, "id") is { } startId && ReadText(raw, "name") is { } fileName
                     ? new FileStart(startId, fileName, UInt(raw["size"]), ReadText(raw, "directory") ?? "")
@@ -391,7 +390,7 @@ public abstract class WireMessage
                     Name = ReadText(item, "name") ?? $"Bildschirm {offset + 1}",
                     Width = Int(item["width"]),
                     Height = Int(item["height"]),
-                    Primary = item["primary"]?.GetValue<bool>() ?? false,
+                    Primary = Bool(item["primary"]),
                 });
                 offset++;
             }
@@ -426,10 +425,13 @@ public abstract class WireMessage
 
     static List<string> Strings(JsonNode? node)
     {
-        // Anything but an array gives an empty list, and null items are skipped.
+        // Anything but an array gives an empty list, and items that are not strings are skipped.
         if (node is not JsonArray array) return [];
-        return array.Select(item => item?.GetValue<string>()).Where(item => item != null).Cast<string>().ToList();
+        return array.Select(item => item is JsonValue value && value.TryGetValue<string>(out var text) ? text : null).Where(item => item != null).Cast<string>().ToList();
     }
+
+    // Only a JSON true counts; a missing flag, or one written as a string or number, reads as false.
+    static bool Bool(JsonNode? node) => node is JsonValue value && value.TryGetValue<bool>(out var flag) && flag;
 
     static double Double(JsonNode? node)
     {

@@ -38,6 +38,15 @@ public class SessionSecurityTests
     }
 
     [Fact]
+    public void FieldsOfAnotherKindGiveNullOrDefaultsInsteadOfThrowing()
+    {
+        Assert.Null(WireMessage.Parse("{\"type\":5}"));
+        Assert.False(Assert.IsType<WireMessage.Control>(WireMessage.Parse("{\"type\":\"control\",\"enabled\":\"true\"}")).Enabled);
+        var ice = Assert.IsType<WireMessage.IceConfigMessage>(WireMessage.Parse("{\"type\":\"ice_config\",\"stun\":[1,\"stun:relay.test:3478\"]}"));
+        Assert.Equal(["stun:relay.test:3478"], ice.Stun);
+    }
+
+    [Fact]
     public void ViewerWithAnotherPasswordIsRefusedByTheHost()
     {
         var host = new SessionCrypto();
