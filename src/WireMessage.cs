@@ -10,36 +10,36 @@ namespace CysaLix;
 /// </summary>
 public abstract class WireMessage
 {
-    public sealed class SessionCode(string code) : WireMessage { public string Code { get; } = code; protected override JsonObject ToJson() => Obj("session", ("code", (JsonNode?)Code)); }
-    public sealed class SessionHello(string verifier) : WireMessage { public string Verifier { get; } = verifier; protected override JsonObject ToJson() => Obj("session_hello", ("verifier", (JsonNode?)Verifier)); }
+    public sealed class SessionCode(string code) : WireMessage { public string Code { get; } = code; protected override JsonObject ToJson() => Obj("session", ("code", Code)); }
+    public sealed class SessionHello(string verifier) : WireMessage { public string Verifier { get; } = verifier; protected override JsonObject ToJson() => Obj("session_hello", ("verifier", Verifier)); }
     public sealed class AgentHello(string token, string verifier, string name) : WireMessage
     {
         public string Token { get; } = token;
         public string Verifier { get; } = verifier;
         public string Name { get; } = name;
-        protected override JsonObject ToJson() => Obj("agent_hello", ("token", (JsonNode?)Token), ("verifier", (JsonNode?)Verifier), ("name", (JsonNode?)Name));
+        protected override JsonObject ToJson() => Obj("agent_hello", ("token", Token), ("verifier", Verifier), ("name", Name));
     }
-    public sealed class AgentReady(string deviceId) : WireMessage { public string DeviceId { get; } = deviceId; protected override JsonObject ToJson() => Obj("agent_ready", ("device_id", (JsonNode?)DeviceId)); }
+    public sealed class AgentReady(string deviceId) : WireMessage { public string DeviceId { get; } = deviceId; protected override JsonObject ToJson() => Obj("agent_ready", ("device_id", DeviceId)); }
     public sealed class AuthChallenge(int rounds, string salt) : WireMessage
     {
         public int Rounds { get; } = rounds;
         public string Salt { get; } = salt;
-        protected override JsonObject ToJson() => Obj("auth_challenge", ("rounds", (JsonNode?)Rounds), ("salt", (JsonNode?)Salt));
+        protected override JsonObject ToJson() => Obj("auth_challenge", ("rounds", Rounds), ("salt", Salt));
     }
-    public sealed class Auth(string verifier) : WireMessage { public string Verifier { get; } = verifier; protected override JsonObject ToJson() => Obj("auth", ("verifier", (JsonNode?)Verifier)); }
-    public sealed class KeyOffer(string publicKey) : WireMessage { public string PublicKey { get; } = publicKey; protected override JsonObject ToJson() => Obj("key_offer", ("public", (JsonNode?)PublicKey)); }
+    public sealed class Auth(string verifier) : WireMessage { public string Verifier { get; } = verifier; protected override JsonObject ToJson() => Obj("auth", ("verifier", Verifier)); }
+    public sealed class KeyOffer(string publicKey) : WireMessage { public string PublicKey { get; } = publicKey; protected override JsonObject ToJson() => Obj("key_offer", ("public", PublicKey)); }
     public sealed class KeyAnswer(string publicKey, string mac) : WireMessage
     {
         public string PublicKey { get; } = publicKey;
         public string Mac { get; } = mac;
-        protected override JsonObject ToJson() => Obj("key_answer", ("public", (JsonNode?)PublicKey), ("mac", (JsonNode?)Mac));
+        protected override JsonObject ToJson() => Obj("key_answer", ("public", PublicKey), ("mac", Mac));
     }
-    public sealed class KeyConfirm(string mac) : WireMessage { public string Mac { get; } = mac; protected override JsonObject ToJson() => Obj("key_confirm", ("mac", (JsonNode?)Mac)); }
+    public sealed class KeyConfirm(string mac) : WireMessage { public string Mac { get; } = mac; protected override JsonObject ToJson() => Obj("key_confirm", ("mac", Mac)); }
     public sealed class Encrypted(string nonce, string data) : WireMessage
     {
         public string Nonce { get; } = nonce;
         public string Data { get; } = data;
-        protected override JsonObject ToJson() => Obj("encrypted", ("nonce", (JsonNode?)Nonce), ("data", (JsonNode?)Data));
+        protected override JsonObject ToJson() => Obj("encrypted", ("nonce", Nonce), ("data", Data));
     }
     public sealed class IceConfigMessage(List<string> stun, List<string> turnUrls, string username, string credential) : WireMessage
     {
@@ -60,20 +60,20 @@ public abstract class WireMessage
             ["credential"] = Credential,
         };
     }
-    public sealed class RtcOffer(string sdp) : WireMessage { public string Sdp { get; } = sdp; protected override JsonObject ToJson() => Obj("rtc_offer", ("sdp", (JsonNode?)Sdp)); }
-    public sealed class RtcAnswer(string sdp) : WireMessage { public string Sdp { get; } = sdp; protected override JsonObject ToJson() => Obj("rtc_answer", ("sdp", (JsonNode?)Sdp)); }
+    public sealed class RtcOffer(string sdp) : WireMessage { public string Sdp { get; } = sdp; protected override JsonObject ToJson() => Obj("rtc_offer", ("sdp", Sdp)); }
+    public sealed class RtcAnswer(string sdp) : WireMessage { public string Sdp { get; } = sdp; protected override JsonObject ToJson() => Obj("rtc_answer", ("sdp", Sdp)); }
     public sealed class RtcCandidate(string candidate, string? sdpMid) : WireMessage
     {
         public string Candidate { get; } = candidate;
         public string? SdpMid { get; } = sdpMid;
-        protected override JsonObject ToJson() => Obj("rtc_candidate", ("candidate", (JsonNode?)Candidate), ("sdp_mid", (JsonNode?)SdpMid));
+        protected override JsonObject ToJson() => Obj("rtc_candidate", ("candidate", Candidate), ("sdp_mid", SdpMid));
     }
     public sealed class Joined : WireMessage { protected override JsonObject ToJson() => Obj("joined"); }
     public sealed class ViewerJoined : WireMessage { protected override JsonObject ToJson() => Obj("viewer_joined"); }
     public sealed class ViewerLeft : WireMessage { protected override JsonObject ToJson() => Obj("viewer_left"); }
     public sealed class HostLeft : WireMessage { protected override JsonObject ToJson() => Obj("host_left"); }
-    public sealed class Control(bool enabled) : WireMessage { public bool Enabled { get; } = enabled; protected override JsonObject ToJson() => Obj("control", ("enabled", (JsonNode?)Enabled)); }
-    public sealed class ProtocolError(string message) : WireMessage { public string Message { get; } = message; protected override JsonObject ToJson() => Obj("error", ("message", (JsonNode?)Message)); }
+    public sealed class Control(bool enabled) : WireMessage { public bool Enabled { get; } = enabled; protected override JsonObject ToJson() => Obj("control", ("enabled", Enabled)); }
+    public sealed class ProtocolError(string message) : WireMessage { public string Message { get; } = message; protected override JsonObject ToJson() => Obj("error", ("message", Message)); }
     public sealed class Pointer(
         string action,
         double x,
@@ -94,19 +94,19 @@ public abstract class WireMessage
         /// "clicks" is written only when above 1 and the reader turns its absence back into 1. A
         /// null button or delta is dropped by Obj, not sent as JSON null.
         /// </summary>
-        protected override JsonObject ToJson() => Obj("pointer", ("action", (JsonNode?)Action), ("x", (JsonNode?)X), ("y", (JsonNode?)Y), ("button", (JsonNode?)Button), ("delta_x", (JsonNode?)DeltaX), ("delta_y", (JsonNode?)DeltaY), ("clicks", Clicks > 1 ? (JsonNode?)Clicks : null));
+        protected override JsonObject ToJson() => Obj("pointer", ("action", Action), ("x", X), ("y", Y), ("button", Button), ("delta_x", DeltaX), ("delta_y", DeltaY), ("clicks", Clicks > 1 ? (JsonNode?)Clicks : null));
     }
     public sealed class KeyMessage(string action, string key) : WireMessage
     {
         public string Action { get; } = action;
         public string Key { get; } = key;
-        protected override JsonObject ToJson() => Obj("key", ("action", (JsonNode?)Action), ("key", (JsonNode?)Key));
+        protected override JsonObject ToJson() => Obj("key", ("action", Action), ("key", Key));
     }
     public sealed class ClipboardMessage(string text, bool paste = false) : WireMessage
     {
         public string Text { get; } = text;
         public bool Paste { get; } = paste;
-        protected override JsonObject ToJson() => Obj("clipboard", ("text", (JsonNode?)Text), ("paste", (JsonNode?)Paste));
+        protected override JsonObject ToJson() => Obj("clipboard", ("text", Text), ("paste", Paste));
     }
 
     public sealed class FileStart(string id, string name, ulong size, string directory) : WireMessage
@@ -137,18 +137,18 @@ public abstract class WireMessage
             ["data"] = Data,
         };
     }
-    public sealed class FileEnd(string id) : WireMessage { public string Id { get; } = id; protected override JsonObject ToJson() => Obj("file_end", ("id", (JsonNode?)Id)); }
+    public sealed class FileEnd(string id) : WireMessage { public string Id { get; } = id; protected override JsonObject ToJson() => Obj("file_end", ("id", Id)); }
     public sealed class FileAbort(string id, string message) : WireMessage
     {
         public string Id { get; } = id;
         public string Message { get; } = message;
-        protected override JsonObject ToJson() => Obj("file_abort", ("id", (JsonNode?)Id), ("message", (JsonNode?)Message));
+        protected override JsonObject ToJson() => Obj("file_abort", ("id", Id), ("message", Message));
     }
     public sealed class FileList(string id, string path) : WireMessage
     {
         public string Id { get; } = id;
         public string Path { get; } = path;
-        protected override JsonObject ToJson() => Obj("file_list", ("id", (JsonNode?)Id), ("path", (JsonNode?)Path));
+        protected override JsonObject ToJson() => Obj("file_list", ("id", Id), ("path", Path));
     }
     public sealed class FileListing(string id, string path, List<FileEntry> entries, string message) : WireMessage
     {
@@ -174,7 +174,7 @@ public abstract class WireMessage
     {
         public string Id { get; } = id;
         public string Path { get; } = path;
-        protected override JsonObject ToJson() => Obj("file_fetch", ("id", (JsonNode?)Id), ("path", (JsonNode?)Path));
+        protected override JsonObject ToJson() => Obj("file_fetch", ("id", Id), ("path", Path));
     }
     public sealed class Displays(int active, List<RemoteScreen> screens) : WireMessage
     {
@@ -194,16 +194,16 @@ public abstract class WireMessage
             }).ToArray()),
         };
     }
-    public sealed class SelectDisplay(int index) : WireMessage { public int Index { get; } = index; protected override JsonObject ToJson() => Obj("select_display", ("index", (JsonNode?)Index)); }
-    public sealed class Codec(string name) : WireMessage { public string Name { get; } = name; protected override JsonObject ToJson() => Obj("codec", ("name", (JsonNode?)Name)); }
-    public sealed class Platform(string name) : WireMessage { public string Name { get; } = name; protected override JsonObject ToJson() => Obj("platform", ("name", (JsonNode?)Name)); }
+    public sealed class SelectDisplay(int index) : WireMessage { public int Index { get; } = index; protected override JsonObject ToJson() => Obj("select_display", ("index", Index)); }
+    public sealed class Codec(string name) : WireMessage { public string Name { get; } = name; protected override JsonObject ToJson() => Obj("codec", ("name", Name)); }
+    public sealed class Platform(string name) : WireMessage { public string Name { get; } = name; protected override JsonObject ToJson() => Obj("platform", ("name", Name)); }
     public sealed class Viewport(double x, double y, double width, double height) : WireMessage
     {
         public double X { get; } = x;
         public double Y { get; } = y;
         public double Width { get; } = width;
         public double Height { get; } = height;
-        protected override JsonObject ToJson() => Obj("viewport", ("x", (JsonNode?)X), ("y", (JsonNode?)Y), ("width", (JsonNode?)Width), ("height", (JsonNode?)Height));
+        protected override JsonObject ToJson() => Obj("viewport", ("x", X), ("y", Y), ("width", Width), ("height", Height));
     }
 
     // ------------------------------------------------------------ properties
