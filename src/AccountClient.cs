@@ -165,7 +165,7 @@ public static class AccountClient
             string? error = document.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object ? Text(document.RootElement, "error") : null;
             // 401 is tested before the general range check. The server's "error" text, if any,
             // replaces the default message.
-            if ((int)response.StatusCode == 401)
+            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
                 document.Dispose();
                 throw new AccountException(string.IsNullOrWhiteSpace(error) ? "Anmeldung nötig." : error);

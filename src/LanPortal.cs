@@ -259,11 +259,11 @@ public sealed class LanSocket
         var password = _password;
         _ = Task.Run(() =>
         {
-            var answer = PasswordVerifier.Answer(password, 600000, saltB64);
+            var answer = PasswordVerifier.Answer(password, PasswordVerifier.Rounds, saltB64);
             if (_closed) return;
             if (answer == null) { Reject("Kennwort konnte nicht geprüft werden."); return; }
             _expectedHash = answer;
-            SendText($"{{\"type\":\"auth_challenge\",\"rounds\":{600000},\"salt\":\"{saltB64}\"}}");
+            SendText($"{{\"type\":\"auth_challenge\",\"rounds\":{PasswordVerifier.Rounds},\"salt\":\"{saltB64}\"}}");
         });
     }
 
