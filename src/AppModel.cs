@@ -1091,8 +1091,7 @@ public sealed class AppModel : INotifyPropertyChanged
             List<RemoteFavorite> items = await AccountClient.Favorites(token);
             if (items.Count == 0 && uploadLocalIfEmpty && local.Count > 0)
                 items = await AccountClient.SaveFavorites(local, token);
-            var saved = items;
-            OnUi(() => ApplyRemoteFavorites(saved));
+            OnUi(() => ApplyRemoteFavorites(items));
         }
         catch (Exception ex)
         {

@@ -79,7 +79,6 @@ internal static class DxgiScreen
             }
             throw new SessionException(result == ResultCode.AccessLost ? "DXGI verloren." : result.ToString());
         }
-        Bitmap screen;
         try
         {
             using var texture = resource!.QueryInterface<ID3D11Texture2D>();
@@ -94,7 +93,7 @@ internal static class DxgiScreen
             _duplication.ReleaseFrame();
         }
         // Map waits for the queued GPU copy, so reading after ReleaseFrame still sees this frame.
-        screen = ReadStaging();
+        var screen = ReadStaging();
         _last?.Dispose();
         _last = (Bitmap)screen.Clone();
         _frames++;
@@ -113,8 +112,7 @@ internal static class DxgiScreen
     static void EnsureDevice()
     {
         if (_device is not null) return;
-        var flags = DeviceCreationFlags.BgraSupport;
-        D3D11.D3D11CreateDevice(null, DriverType.Hardware, flags, [FeatureLevel.Level_11_0, FeatureLevel.Level_10_0], out _device, out _, out _context).CheckError();
+        D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport, [FeatureLevel.Level_11_0, FeatureLevel.Level_10_0], out _device, out _, out _context).CheckError();
     }
 
     static void EnsureDuplication(Rectangle bounds)

@@ -197,8 +197,7 @@ internal sealed class LiveSession
         // If nothing completes within 12 s, the handshake fails and the session closes. Cancelling
         // the source marks the delay task canceled, and the IsCanceled check then ignores it.
         _handshakeTimeout = new CancellationTokenSource();
-        var watch = _handshakeTimeout;
-        Task.Delay(12000, watch.Token).ContinueWith(task =>
+        Task.Delay(12000, _handshakeTimeout.Token).ContinueWith(task =>
         {
             if (task.IsCanceled) return;
             AppThread.Run(() =>
@@ -1097,10 +1096,9 @@ internal sealed class LiveSession
                     return (new FrameDiffer().Pack(shot.Image, 0.95), shot.Bounds, shot.Screens, shot.Active);
                 }
             }
-            var encoder = _videoEncoder;
             try
             {
-                return (encoder.Encode(shot.Image), shot.Bounds, shot.Screens, shot.Active);
+                return (_videoEncoder.Encode(shot.Image), shot.Bounds, shot.Screens, shot.Active);
             }
             catch (Exception error)
             {

@@ -103,8 +103,7 @@ public sealed class RelaySocket : System.IAsyncDisposable
             }
         };
 
-        string socketBase = RelayAddress.WebsocketBase(serverUrl);
-        await socket.Connect(new Uri(socketBase + "/ws?role=probe"), null, probing: true);
+        await socket.Connect(new Uri(RelayAddress.WebsocketBase(serverUrl) + "/ws?role=probe"), null, probing: true);
         // The wait is at most 8 seconds. On timeout, a fingerprint already captured during the
         // handshake is still returned.
         var completed = await Task.WhenAny(done.Task, Task.Delay(8000));
