@@ -138,7 +138,7 @@ public sealed class LanPortal
 
 /// <summary>
 /// Ein einzelner lokaler Zugriff: führt den HTTP/WebSocket-Handschlag selbst aus und stellt denselben
-/// Zeichenketten- und Binärstrom bereit wie <see cref="RelayClient"/> über den Vermittlungsdienst.
+/// Zeichenketten- und Binärstrom bereit wie <see cref="RelaySocket"/> über den Vermittlungsdienst.
 /// </summary>
 public sealed class LanSocket
 {

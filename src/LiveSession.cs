@@ -216,21 +216,21 @@ internal sealed class LiveSession
         // width 1.3 becomes 1.0 and width 0.01 becomes 0.08.
         var left = Math.Clamp(x, 0, 0.95);
         var top = Math.Clamp(y, 0, 0.95);
-        var right = Math.Clamp(width, 0.08, 1.0);
-        var bottom = Math.Clamp(height, 0.08, 1.0);
+        var spanX = Math.Clamp(width, 0.08, 1.0);
+        var spanY = Math.Clamp(height, 0.08, 1.0);
         lock (_screenLock)
         {
             // Values are always stored, but they are logged only when one moves by more than 0.04.
             // A change from 0.50 to 0.53 is stored without a log line.
             var changed = Math.Abs(left - _originX) > 0.04
                           || Math.Abs(top - _originY) > 0.04
-                          || Math.Abs(right - _spanX) > 0.04
-                          || Math.Abs(bottom - _spanY) > 0.04;
+                          || Math.Abs(spanX - _spanX) > 0.04
+                          || Math.Abs(spanY - _spanY) > 0.04;
             _originX = left;
             _originY = top;
-            _spanX = right;
-            _spanY = bottom;
-            if (changed) AppLog.Write($"Ausschnitt {left:0.00},{top:0.00} {right:0.00}x{bottom:0.00}");
+            _spanX = spanX;
+            _spanY = spanY;
+            if (changed) AppLog.Write($"Ausschnitt {left:0.00},{top:0.00} {spanX:0.00}x{spanY:0.00}");
         }
     }
 
@@ -286,8 +286,8 @@ internal sealed class LiveSession
         if (!_crypto.Ready) return;
         try
         {
-            var sealed_ = _crypto.SealJson(message.JsonBytes());
-            var text = new WireMessage.Encrypted(sealed_.Nonce, sealed_.Data).JsonString();
+            var sealedMessage = _crypto.SealJson(message.JsonBytes());
+            var text = new WireMessage.Encrypted(sealedMessage.Nonce, sealedMessage.Data).JsonString();
             // A viewer in LAN mode sends everything over its direct socket to the host's portal.
             // File messages use the LAN portal when it is ready, ignoring its result; otherwise
             // they use the peer's file channel. Other messages try the portal first and fall back
@@ -958,28 +958,28 @@ internal sealed class LiveSession
                         continue;
                     }
 
-                    byte[]? sealed_ = null;
+                    byte[]? sealedFrame = null;
                     if (jpeg.Length > 0)
                     {
-                        try { sealed_ = _crypto.SealFrame(jpeg); }
+                        try { sealedFrame = _crypto.SealFrame(jpeg); }
                         catch (SessionException) { }
                     }
 
                     var sent = false;
-                    if (sealed_ != null)
+                    if (sealedFrame != null)
                     {
                         // LAN frames go only through the portal and WAN frames only through the
                         // peer media channel. There is no fallback between the two.
-                        if (!wan && _portal.Send(sealed_)) sent = true;
-                        else if (wan) sent = _peer?.SendMedia(sealed_) == true;
-                        _lastFrameBytes = sealed_.Length;
-                        NoteLink(sent, queued ?? 0, queued != null, sealed_.Length);
+                        if (!wan && _portal.Send(sealedFrame)) sent = true;
+                        else if (wan) sent = _peer?.SendMedia(sealedFrame) == true;
+                        _lastFrameBytes = sealedFrame.Length;
+                        NoteLink(sent, queued ?? 0, queued != null, sealedFrame.Length);
                     }
                     _lastDirect = sent;
 
                     var note = sent
-                        ? $"Bild unterwegs ({sealed_?.Length ?? 0} Byte)."
-                        : "Bild nicht gesendet (" + (_peer?.ChannelState()) + Fail(_peer?.LastSendError) + ").";
+                        ? $"Bild unterwegs ({sealedFrame?.Length ?? 0} Byte)."
+                        : "Bild nicht gesendet (" + (_peer?.ChannelState()) + ErrorSuffix(_peer?.LastSendError) + ").";
 
                     // Displays are announced at most every 4 s and host status at most every 2 s.
                     // _lastStatus is stamped on this loop, while _lastDisplayAnnounce is stamped
@@ -1118,7 +1118,7 @@ internal sealed class LiveSession
         lock (_paceLock) _pace.Note(direct, buffered, known, bytes);
     }
 
-    private static string Fail(string? error) => string.IsNullOrWhiteSpace(error) ? "" : ": " + error;
+    private static string ErrorSuffix(string? error) => string.IsNullOrWhiteSpace(error) ? "" : ": " + error;
 
     private void ShrinkPace()
     {

@@ -127,10 +127,10 @@ public sealed class SessionEngine
             var message = error.Message;
             // A rejected password is recognised by the words in the message. Retrying it through
             // the server would only be refused again.
-            var sentence = message.Contains("passwort", StringComparison.OrdinalIgnoreCase) ||
+            var passwordRefused = message.Contains("passwort", StringComparison.OrdinalIgnoreCase) ||
                            message.Contains("kennwort", StringComparison.OrdinalIgnoreCase);
             var secret = session.AccessPassword;
-            if (fallback && !sentence)
+            if (fallback && !passwordRefused)
             {
                 AppThread.Run(() =>
                 {
@@ -263,7 +263,7 @@ public sealed class SessionEngine
         _ = Task.Run(async () =>
         {
             // The probe runs off the UI thread; both outcomes are dispatched back to it.
-            try { var document = await RelaySocket.Probe(serverUrl); AppThread.Run(() => ok(document)); }
+            try { var fingerprint = await RelaySocket.Probe(serverUrl); AppThread.Run(() => ok(fingerprint)); }
             catch (Exception error) { AppThread.Run(() => failed(error)); }
         });
     }

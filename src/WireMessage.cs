@@ -245,8 +245,8 @@ public abstract class WireMessage
             case "session_hello":
                 return ReadText(raw, "verifier") is { } verifier ? new SessionHello(verifier) : null;
             case "agent_hello":
-                return ReadText(raw, "token") is { } token && ReadText(raw, "verifier") is { } v
-                    ? new AgentHello(token, v, ReadText(raw, "name") ?? "")
+                return ReadText(raw, "token") is { } token && ReadText(raw, "verifier") is { } agentVerifier
+                    ? new AgentHello(token, agentVerifier, ReadText(raw, "name") ?? "")
                     : null;
             case "agent_ready":
                 return ReadText(raw, "device_id") is { } deviceId ? new AgentReady(deviceId) : null;
@@ -478,10 +478,10 @@ public abstract class WireMessage
     /// </summary>
     static JsonObject Obj(string type, params (string Name, JsonNode? Value)[] fields)
     {
-        var dict = new JsonObject { ["type"] = type };
+        var json = new JsonObject { ["type"] = type };
         foreach (var (name, value) in fields)
             if (value != null)
-                dict[name] = value;
-        return dict;
+                json[name] = value;
+        return json;
     }
 }

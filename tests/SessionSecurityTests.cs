@@ -33,8 +33,8 @@ public class SessionSecurityTests
         var frame = new byte[] { 0xFF, 0xD8, 1, 2, 3 };
         Assert.Equal(frame, viewer.OpenFrame(host.SealFrame(frame)));
         var json = new WireMessage.Control(true).JsonString();
-        var sealed_ = viewer.SealJson(Encoding.UTF8.GetBytes(json));
-        Assert.Equal(json, host.OpenJson(sealed_.Nonce, sealed_.Data));
+        var sealedMessage = viewer.SealJson(Encoding.UTF8.GetBytes(json));
+        Assert.Equal(json, host.OpenJson(sealedMessage.Nonce, sealedMessage.Data));
     }
 
     [Fact]
