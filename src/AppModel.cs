@@ -749,10 +749,9 @@ public sealed class AppModel : INotifyPropertyChanged
             return;
         }
         _retryCount++;
-        var attempt = _retryCount;
-        Notice = new SessionNotice { Retrying = true, Attempt = attempt, Message = message };
+        Notice = new SessionNotice { Retrying = true, Attempt = _retryCount, Message = message };
         State = "error";
-        Status = $"Neuverbindung, Versuch {attempt} von 3 …";
+        Status = $"Neuverbindung, Versuch {_retryCount} von 3 …";
         _retryTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1200) };
         // The tick restarts the host only if the mode is still Host, so a Stop during the 1.2 s
         // wait prevents the reconnect. StartHost creates a fresh one-time password on every
@@ -880,16 +879,15 @@ public sealed class AppModel : INotifyPropertyChanged
             return;
         }
         link.RetryCount++;
-        var attempt = link.RetryCount;
         link.Notice = new SessionNotice
         {
             Retrying = true,
-            Attempt = attempt,
+            Attempt = link.RetryCount,
             Limit = limit,
             Message = message
         };
         link.State = "error";
-        link.Status = $"Neuverbindung, Versuch {attempt} von {limit} …";
+        link.Status = $"Neuverbindung, Versuch {link.RetryCount} von {limit} …";
         var timer = new DispatcherTimer { Interval = previous ? TimeSpan.FromSeconds(2) : TimeSpan.FromMilliseconds(1200) };
         // The tick looks the link up again by id, so a tab closed while the timer waits is not
         // reconnected.
