@@ -130,7 +130,7 @@ public sealed class RemoteView : FrameworkElement
             return;
         }
         // One wheel notch is 120 units, so one notch away from the user sends -1.
-        Pointer?.Invoke("wheel", point.X, point.Y, null, -e.Delta / 120.0);
+        Pointer?.Invoke("wheel", point.X, point.Y, null, -e.Delta / (double)Mouse.MouseWheelDeltaForOneLine);
         e.Handled = true;
     }
 
