@@ -148,7 +148,7 @@ public sealed class LanSocket
     private readonly MemoryStream _fragment = new();
     private string _code = "";
     private string _password = "";
-    private bool _frames;
+    private bool _upgraded;
     private bool _ready;
     private bool _closed;
     private string? _expectedHash;
@@ -171,7 +171,7 @@ public sealed class LanSocket
         _password = password;
         _ = ReadLoop();
         // Wer innerhalb angemessener Zeit keinen vollständigen, passenden Handschlag liefert, fliegt hinaus.
-        _ = Task.Delay(3000).ContinueWith(_ => { if (!_frames) Close(); });
+        _ = Task.Delay(3000).ContinueWith(_ => { if (!_upgraded) Close(); });
     }
 
     /// <summary>Bestätigt den vollzogenen Kennwortnachweis; ab jetzt fließt der Nachrichtenstrom.</summary>
@@ -218,13 +218,13 @@ public sealed class LanSocket
 
     private void Drain()
     {
-        if (!_frames)
+        if (!_upgraded)
         {
             var header = TakeHeader();
             if (header == null) return;
             HandleHttp(header);
         }
-        while (_frames)
+        while (_upgraded)
         {
             var frame = TakeFrame();
             if (frame == null) return;
@@ -248,7 +248,7 @@ public sealed class LanSocket
                        "Connection: Upgrade\r\n" +
                        "Sec-WebSocket-Accept: " + accept + "\r\n\r\n";
         _stream.Write(Encoding.UTF8.GetBytes(response));
-        _frames = true;
+        _upgraded = true;
         Challenge();
     }
 
